@@ -53,7 +53,7 @@ namespace PrintFaxProcessor
                 ContactsProviderType type = GetMainContactsProviderType();
                 m_Logger.Info("Configured contacts provider type: " + type);
 
-                m_IsOutlookAvailable = false;
+                m_IsOutlookAvailable = new OutlookContactsProvider(this).IsAvailable();
                 m_Logger.Info("Outlook available: " + m_IsOutlookAvailable);
 
                 switch (type)
@@ -63,6 +63,7 @@ namespace PrintFaxProcessor
                     case ContactsProviderType.Undefined:
                         if (m_IsOutlookAvailable)
                         {
+                            m_ContactsProvider = new OutlookContactsProvider(this);
                             SetMainContactsProviderType(ContactsProviderType.Outlook);
                         }
                         else
@@ -75,9 +76,13 @@ namespace PrintFaxProcessor
                         m_ContactsProvider = new InternalContactsProvider(this);
                         break;
                     case ContactsProviderType.Outlook:
-                        // The configured provider is unavailable, so the user is asked to switch.
-                        // A Yes answer is saved, and a No aborts the check.
-                        if (!m_IsOutlookAvailable)
+                        // When the configured provider is unavailable, the user is asked to
+                        // switch. A Yes answer is saved, and a No aborts the check.
+                        if (m_IsOutlookAvailable)
+                        {
+                            m_ContactsProvider = new OutlookContactsProvider(this);
+                        }
+                        else
                         {
                             if (System.Windows.Forms.MessageBox.Show(
                                     "Microsoft Outlook is unavailable! Do you want to use the internal contacts base?",
@@ -110,7 +115,7 @@ namespace PrintFaxProcessor
 
         public ContactsProviderType GetMainContactsProviderType()
         {
-            return ContactsProviderType.Internal;
+            return (ContactsProviderType)readCommonValue<int>("MainContactsProvider");
         }
 
         public void SetMainContactsProviderType(ContactsProviderType value)

@@ -541,9 +541,9 @@ namespace PrintFaxProcessor
                 Contact contact = m_Context.GetContactsProvider().CreateContact(number, null);
                 if (contact != null)
                 {
-                    // The new contact goes into m_Contacts only. The lookup list does not include
-                    // it until the next RefreshList.
-                    m_Contacts.Add(contact);
+                    // The lists are reloaded from the provider, which already holds the new
+                    // contact, so it is neither missing from the lookup list nor listed twice.
+                    RefreshList();
 
                     openPopUp(openMode);
                 }

@@ -477,7 +477,7 @@ namespace PrintFaxProcessor
 		private Contact.Phone importPhone(Contact contact, Contact.Phone phone)
         {
 			var intPhone = phone.Clone(); 
-			if (!importPhoneType(contact, phone))
+			if (!importPhoneType(contact, intPhone))
 				return null;
 
 			return intPhone;

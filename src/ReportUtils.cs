@@ -44,6 +44,7 @@ namespace PrintFaxProcessor
                     MailMessage mail = new MailMessage(context.GetReportSmtpFrom(), context.GetReportSmtpTo());
 
                     mail.Subject = "Print2Fax Log from " + context.GetUserName() + " email: " + context.GetEMail();
+                    mail.Body = "The log files are attached.";
 
                     mail.Attachments.Add(new Attachment(errorReportFile, "application/zip"));
 

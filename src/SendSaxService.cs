@@ -97,12 +97,12 @@ namespace PrintFaxProcessor
         {
             // Runs a modal message loop on the calling thread and returns only when the form
             // closes.
-            Application.Run(new SendFaxExtForm(inputFile));
+            Application.Run(new SendFaxExtForm(m_Context, inputFile));
         }
 
         private void sendToTeleconsole(string inputFile)
         {
-            string strFile = preparePdfFaxData(inputFile, "teleconsole");
+            string strFile = PreparePdfFaxData(inputFile, "teleconsole");
             string sLinkParms = "faxto://" + strFile;
             m_Logger.Info("Call " + sLinkParms);
             // Launching the faxto: link through explorer.exe lets the shell dispatch it to the
@@ -116,7 +116,7 @@ namespace PrintFaxProcessor
         /// <param name="inputFile">Input postcript file.</param>
         /// <param name="namePfx">The output pdf-document name prefix.</param>
         /// <returns>Output pdf file name.</returns>
-        private string preparePdfFaxData(string inputFile, string namePfx)
+        internal string PreparePdfFaxData(string inputFile, string namePfx)
         {
             try
             {
@@ -169,7 +169,7 @@ namespace PrintFaxProcessor
             }
             catch (Exception ex)
             {
-                m_Logger.Error("preparePdfFaxData() failed.", ex);
+                m_Logger.Error("PreparePdfFaxData() failed.", ex);
                 // Rethrown after logging, so Send's outer handler sees the failure.
                 throw;
             }

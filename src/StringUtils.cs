@@ -3,13 +3,13 @@ using System.Text;
 
 namespace PrintFaxProcessor
 {
-    public class StringUtils
+    public static class StringUtils
     {
         /// <summary>
         /// Strips spaces, brackets, dashes, dots and plus signs, keeping every other character.
         /// Null or whitespace input gives an empty string.
         /// </summary>
-        public static string TrimPhone(string phone)
+        public static string TrimPhone(this string phone)
         {
             if (string.IsNullOrWhiteSpace(phone))
             {
