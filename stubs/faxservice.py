@@ -134,7 +134,7 @@ class Handler(BaseHTTPRequestHandler):
         if urlsplit(self.path).path != "/myProfile":
             return self.rest(code=404, message="unknown action %s" % self.path)
         if not self.basic_login():
-            return self.rest(code=433, message="bad user name or password")
+            return self.rest(code=433, message="Bad user name or password")
         self.rest({"EMail": svc.email, "Pbx_Customer": {"CallerId": svc.callerid},
                    "Fax_Lines": []})
 
@@ -152,7 +152,7 @@ class Handler(BaseHTTPRequestHandler):
 
     def rest_send(self, body):
         if not self.basic_login():
-            return self.rest(code=433, message="bad user name or password")
+            return self.rest(code=433, message="Bad user name or password")
         try:
             fields = json.loads(body.decode("utf-8"))
             if not isinstance(fields, dict):

@@ -39,9 +39,9 @@ setvalues() {
     {
         echo "<values>"
         while [ $# -gt 1 ]; do
-            local value=${2//&/&amp;}
-            value=${value//</&lt;}
-            value=${value//\"/&quot;}
+            local value=${2//&/\&amp;}
+            value=${value//</\&lt;}
+            value=${value//\"/\&quot;}
             echo "<value name=\"$1\" type=\"string\">$value</value>"
             shift 2
         done

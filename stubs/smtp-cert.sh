@@ -24,4 +24,7 @@ if [ ! -f "$dir/cert.pem" ] || [ ! -f "$dir/key.pem" ]; then
     chmod 600 "$dir/key.pem"
 fi
 
+# A second run adds the certificate where the first one only removed an older localhost
+# certificate that has the same subject.
+cert-sync --user "$dir/cert.pem"
 cert-sync --user "$dir/cert.pem"
