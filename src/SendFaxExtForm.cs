@@ -139,9 +139,9 @@ namespace PrintFaxProcessor
                 }
             }
 
-            if (m_CancelRequested)
+            // A cancelled send ends without a message.
+            if (m_CancelRequested && !sent)
             {
-                sent = false;
                 message = null;
             }
 
