@@ -62,6 +62,12 @@ namespace PrintFaxProcessor.Tests
             Application.DoEvents();
         }
 
+        private void clickCell(int column, int row)
+        {
+            MethodInfo onCellClick = typeof(DataGridView).GetMethod("OnCellClick", BindingFlags.NonPublic | BindingFlags.Instance);
+            onCellClick.Invoke(Ui.Find<DataGridView>(popUp(), "m_Grid"), new object[] { new DataGridViewCellEventArgs(column, row) });
+        }
+
         [Fact]
         public void TypedNamePickedFromTheListBindsTheContactsNumber()
         {
@@ -127,9 +133,7 @@ namespace PrintFaxProcessor.Tests
             List<ContactsPopUpForm.ListItem> items = popUpItems();
             Assert.Equal(new[] { "5559990000", "5557778888" }, items.Select(i => i.GetPhoneNumber()));
 
-            DataGridView grid = Ui.Find<DataGridView>(popUp(), "m_Grid");
-            MethodInfo onCellClick = typeof(DataGridView).GetMethod("OnCellClick", BindingFlags.NonPublic | BindingFlags.Instance);
-            onCellClick.Invoke(grid, new object[] { new DataGridViewCellEventArgs(1, 0) });
+            clickCell(1, 0);
 
             Assert.Equal(new[] { "5557778888" }, popUpItems().Select(i => i.GetPhoneNumber()));
             Assert.Equal(new[] { "5557778888" }, m_Install.Context.GetLastNumbers());
@@ -144,8 +148,7 @@ namespace PrintFaxProcessor.Tests
                 Ui.Find<TextBox>(form, "m_NameTextBox").Text = "Dan Brown";
                 Ui.Find<Button>(form, "m_OkButton").PerformClick();
             });
-            MethodInfo onCellClick = typeof(DataGridView).GetMethod("OnCellClick", BindingFlags.NonPublic | BindingFlags.Instance);
-            onCellClick.Invoke(Ui.Find<DataGridView>(popUp(), "m_Grid"), new object[] { new DataGridViewCellEventArgs(2, 0) });
+            clickCell(2, 0);
 
             Assert.Equal("Dan Brown", popUpItems()[0].GetContact().Name);
             popUp().Close();
