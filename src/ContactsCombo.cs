@@ -456,11 +456,13 @@ namespace PrintFaxProcessor
             {
                 string text = m_TextBox.Text;
                 // Runs on every change, including text set from code, such as in
-                // onPopUpItemSelected.
+                // onPopUpItemSelected. Any change drops the popup selection, so an edited number
+                // is not replaced by the picked one when the control is left.
                 int matchCount = text != null ? lookUpString(text) : 0;
+                m_SelectedItem = null;
 
                 // Suggestions show only for 1 to 10 matches. Zero, or too many (e.g. an empty box
-                // with more than 10 entries), closes the popup and drops the popup selection.
+                // with more than 10 entries), closes the popup.
                 if (matchCount > 0 && matchCount <= 10)
                 {
                     if (m_PopUp == null)
@@ -481,7 +483,6 @@ namespace PrintFaxProcessor
                         m_PopUp.Close();
                     }
 
-                    m_SelectedItem = null;
                     m_TextBox.SetPhone(m_TextBox.Text);
                 }
 
@@ -562,14 +563,16 @@ namespace PrintFaxProcessor
             {
                 number = e.SelectedItem.GetPhoneNumber();
 
-                // The number is dropped from the in-memory history, from matching lookup entries
-                // and from the stored list. The popup is then rebuilt, or closed if nothing is
+                // The number is dropped from the in-memory history, from matching history-only
+                // lookup entries and from the stored list; a contact's phone stays searchable and
+                // only loses its history flag. The popup is then rebuilt, or closed if nothing is
                 // left.
                 m_History.Remove(number);
 
                 if (m_LookUpList != null)
                 {
-                    m_LookUpList.RemoveAll(item => (e.SelectedItem.GetContact() == item.m_Contact && number == item.m_Number));
+                    m_LookUpList.FindAll(item => (e.SelectedItem.GetContact() == item.m_Contact && number == item.m_Number)).ForEach(item => item.m_FromHistory = false);
+                    m_LookUpList.RemoveAll(item => (item.m_Contact == null && number == item.m_Number));
                 }
 
                 m_Context.RemoveLastNumber(number);

@@ -47,7 +47,6 @@ namespace PrintFaxProcessor
                         string formattedPhone = StringUtils.FormatPhone(phone);
                         int filterIdx = item.GetNumberIdx();
                         int filterLen = item.GetPatternLen();
-                        int origFilterIdx = filterIdx;
                         int origFilterLen = filterLen;
                         // An 11-digit number with a leading country digit 1 is shifted left by one
                         // position, so the match index is adjusted the same way.
@@ -55,9 +54,10 @@ namespace PrintFaxProcessor
                         {
                             filterIdx--;
                         }
-                        // Maps a match index in the raw digits to the same digits in "1(xxx)
-                        // xxx-xxxx". Example: a match starting at digit 6 moves to 6 - 1 + 2 + 2 +
-                        // 1 = 10, past "1(", ") " and "-".
+                        int origFilterIdx = filterIdx;
+                        // Maps a match index in the ten digits to the same digits in "1(xxx)
+                        // xxx-xxxx". Example: a match starting at digit 6 of 15551234567 is digit 5
+                        // of the ten and moves to 5 + 2 + 2 = 9, past "1(" and ") ".
                         if (formattedPhone.StartsWith("1("))
                         {
                             filterIdx += 2;
@@ -105,14 +105,14 @@ namespace PrintFaxProcessor
                     {
                         string phone = StringUtils.TrimPhone(item.GetPhoneNumber());
                         string formattedPhone = StringUtils.FormatPhone(phone);
-                        int filterIdx = filterPhoneIdx;
                         int filterLenPhone = filterLen;
                         if (phone.Length == 11 && phone[0] == '1')
                         {
-                            filterIdx--;
+                            filterPhoneIdx--;
                         }
-                        // Same index mapping as the contact-less case above, keyed on the
-                        // unadjusted phone index.
+                        int filterIdx = filterPhoneIdx;
+                        // Same index mapping as the contact-less case above, keyed on the phone
+                        // index in the ten digits.
                         if (formattedPhone.StartsWith("1("))
                         {
                             filterIdx += 2;
@@ -167,9 +167,11 @@ namespace PrintFaxProcessor
         {
             CharacterRange[] ranges = { new CharacterRange(0, text.Length) };
             m_StringFormat.SetMeasurableCharacterRanges(ranges);
-            Region[] regions = grp.MeasureCharacterRanges(text, font, bounds, m_StringFormat);
-            // Rounds the measured width to the nearest whole pixel.
-            return (int)(regions[0].GetBounds(grp).Width + 0.5f);
+            using (Region region = grp.MeasureCharacterRanges(text, font, bounds, m_StringFormat)[0])
+            {
+                // Rounds the measured width to the nearest whole pixel.
+                return (int)(region.GetBounds(grp).Width + 0.5f);
+            }
         }
 
         /// <summary>

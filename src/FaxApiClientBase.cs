@@ -40,7 +40,7 @@ namespace PrintFaxProcessor
 
         /// <summary>
         /// Retries only on WebException, up to 50 extra attempts 500 ms apart (about 25 s), unless
-        /// the message marks a timeout, which is rethrown at once. Returns default(T) when
+        /// its status marks a timeout, which is rethrown at once. Returns default(T) when
         /// cancelled before a call completes.
         /// </summary>
         protected T wrapApiMethod<T>(ApiMethod<T> apiMethod)
@@ -55,7 +55,7 @@ namespace PrintFaxProcessor
                 catch (WebException x)
                 {
                     m_Logger.Warn("wrapApiMethod network failed", x);
-                    if (x.Message.IndexOf("System.Net.WebException: The operation has timed out", StringComparison.InvariantCultureIgnoreCase) != -1)
+                    if (x.Status == WebExceptionStatus.Timeout)
                     {
                         throw new NetworkingTimeoutError(x);
                     }
@@ -90,9 +90,10 @@ namespace PrintFaxProcessor
         /// </summary>
         protected void reportProgress(long done, long total)
         {
-            // Not read under the lock DetachProgressUI takes, so a detach can land between this
-            // check and the OnProgress call.
-            if (m_OperationProgressUIProvider != null)
+            // Read once, so a detach on another thread cannot land between this check and the
+            // OnProgress call.
+            IOperationProgressUIProvider operationProgressUIProvider = m_OperationProgressUIProvider;
+            if (operationProgressUIProvider != null)
             {
                 int percentage = 0;
                 if (total > 0 && done > 0)
@@ -110,7 +111,7 @@ namespace PrintFaxProcessor
                         }
                     }
                 }
-                m_OperationProgressUIProvider.OnProgress(percentage);
+                operationProgressUIProvider.OnProgress(percentage);
             }
         }
 

@@ -77,12 +77,9 @@ namespace PrintFaxProcessor
                 var request = createRequest("GET", "myProfile?fax=1", userName, password);
                 using (var response = getResponse(request))
                 {
-                    if (response.StatusCode != HttpStatusCode.OK)
-                    {
-                        throw new ServerApiError(null);
-                    }
+                    // An error status comes with the JSON error body, which is read first.
                     var result = readJsonResult<MyProfileResult>(response);
-                    if (result.Error != null)
+                    if (result?.Error != null)
                     {
                         // Code 433 is the one the server uses for bad credentials; it maps to
                         // ServerAuthError so the caller can tell a login problem from other API
@@ -95,6 +92,10 @@ namespace PrintFaxProcessor
                         {
                             throw new ServerApiError(result.Error.Message);
                         }
+                    }
+                    if (response.StatusCode != HttpStatusCode.OK)
+                    {
+                        throw new ServerApiError(null);
                     }
 
                     eMail = result.Result.EMail;

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Net;
+using System.Security;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Xml;
@@ -56,17 +57,17 @@ namespace PrintFaxProcessor
                     }
 
                     // This is only the opening of the envelope, up to the open data tag. The file
-                    // bytes and the closing suffix are written after it. The file is copied in
-                    // unchanged, so it must already be text that is valid inside an xsd:string
-                    // element.
+                    // bytes and the closing suffix are written after it. The values are escaped as
+                    // XML text; the file is copied in unchanged, so it must already be text that is
+                    // valid inside an xsd:string element.
                     String containerDataFormat = String.Format(
 @"<?xml version=""1.0"" encoding=""UTF-8""?>
 <soapenv:Envelope xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema"" xmlns:soapenv=""http://schemas.xmlsoap.org/soap/envelope/"" xmlns:api=""http://127.0.0.1/xxxxxx/xxxxx/API""><soapenv:Header/><soapenv:Body><api:do_send_fax soapenv:encodingStyle=""http://schemas.xmlsoap.org/soap/encoding/""><username xsi:type=""xsd:string"">{0}</username><password xsi:type=""xsd:string"">{1}</password><snumber xsi:type=""xsd:string"">{2}</snumber><cnumber xsi:type=""xsd:string"">{3}</cnumber><email xsi:type=""xsd:string"">{4}</email><mailbox xsi:type=""xsd:string""></mailbox><data xsi:type=""xsd:string"">",
-                        m_Context.GetUserName(),
-                        m_Context.GetPassword(),
-                        sNumber,
-                        faxNumber,
-                        m_Context.GetEMail());
+                        SecurityElement.Escape(m_Context.GetUserName()),
+                        SecurityElement.Escape(m_Context.GetPassword()),
+                        SecurityElement.Escape(sNumber),
+                        SecurityElement.Escape(faxNumber),
+                        SecurityElement.Escape(m_Context.GetEMail()));
                     // Masks the password before logging. Singleline lets the password span line
                     // breaks, and the lazy match stops at the first closing tag.
                     m_Logger.Info("Data to send: " + Regex.Replace(containerDataFormat,

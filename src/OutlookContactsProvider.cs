@@ -42,6 +42,7 @@ namespace PrintFaxProcessor
 					}
 					else
 					{
+						proc.Kill();
 						throw new Exception("MapiUtils is hanging");
 					}
 				}
@@ -70,6 +71,7 @@ namespace PrintFaxProcessor
 					}
 					else
 					{
+						proc.Kill();
 						throw new Exception("MapiUtils is hanging");
 					}
 
@@ -259,6 +261,7 @@ namespace PrintFaxProcessor
 					}
 					else
 					{
+						proc.Kill();
 						throw new Exception("MapiUtils is hanging");
 					}
 				}
@@ -289,6 +292,7 @@ namespace PrintFaxProcessor
 					}
 					else
 					{
+						proc.Kill();
 						throw new Exception("MapiUtils is hanging");
 					}
 				}
@@ -441,6 +445,7 @@ namespace PrintFaxProcessor
 					{
 						proc.Start();
 						proc.WaitForExit();
+						File.Delete(fileName);
 
 						if (proc.ExitCode != 0)
 						{

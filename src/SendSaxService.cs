@@ -5,6 +5,7 @@ using System.IO;
 using Microsoft.Win32;
 using System.Windows.Forms;
 using System.Linq;
+using System.Threading.Tasks;
 
 namespace PrintFaxProcessor
 {
@@ -124,9 +125,9 @@ namespace PrintFaxProcessor
                 {
                     throw new InternalApplicationError("Absent input file");
                 }
-                // The timestamp uses the 12-hour "hh", so 09:00 and 21:00 on the same day give the
-                // same name and the later file overwrites the earlier one.
-                string output_file = m_Context.GetFaxFolder() + "\\" + DateTime.Now.ToString("yyyy-MM-dd-hh-mm-ss") + "_" + namePfx + ".pdf";
+                // The timestamp uses the 24-hour "HH", so 09:00 and 21:00 on the same day give
+                // different names.
+                string output_file = m_Context.GetFaxFolder() + "\\" + DateTime.Now.ToString("yyyy-MM-dd-HH-mm-ss") + "_" + namePfx + ".pdf";
                 string parms = "-P -q -dBATCH -dNOPAUSE -dCompatibilityLevel=1.4 -dNOTRANSPARENCY -sDEVICE=pdfwrite -sOutputFile=\"" + output_file + "\" \"" + inputFile + "\"";
                 m_Logger.Info($"pdfwriter: {parms}");
                 if (!File.Exists(m_Context.GetAppFolder() + "\\gs\\gswin32c.exe"))
@@ -148,10 +149,11 @@ namespace PrintFaxProcessor
                 gs_proc.StartInfo.Arguments = parms; 
                 gs_proc.Start();
                 // Both streams are read to the end before WaitForExit so a full pipe buffer cannot
-                // stall the child. Stdout is read fully before stderr, so heavy stderr output can
-                // still block.
+                // stall the child. Stderr is read in the background while stdout is read, so heavy
+                // output on either stream does not block.
+                Task<string> p_error_task = gs_proc.StandardError.ReadToEndAsync();
                 string p_out = gs_proc.StandardOutput.ReadToEnd();
-                string p_error = gs_proc.StandardError.ReadToEnd();
+                string p_error = p_error_task.Result;
                 gs_proc.WaitForExit();
                 // A zero exit code is not trusted alone; the output file is checked for as well.
                 if (gs_proc.ExitCode != 0)

@@ -3,10 +3,10 @@
 # start command.
 # Usage: faxservice.py PORT USER PASSWORD EMAIL CALLERID FOLDER
 # Serves http://127.0.0.1:PORT/ for one account: GET /myProfile and POST /send/fax (REST, Basic
-# authorization, always HTTP 200 with {"Error": null|{"Code","Message"}, "Result": ...}, code 433
-# for bad credentials), and POST / with a SOAPAction header (SOAP do_send_fax, faults are HTTP
-# 500). Each accepted fax is stored base64-decoded in FOLDER as fax-<n>-<cnumber>.pdf; an upload
-# cut off before its Content-Length (a cancelled send) stores nothing and gets no answer.
+# authorization, {"Error": null|{"Code","Message"}, "Result": ...} with HTTP 200, but code 433 for
+# bad credentials with HTTP 401), and POST / with a SOAPAction header (SOAP do_send_fax, faults
+# are HTTP 500). Each accepted fax is stored base64-decoded in FOLDER as fax-<n>-<cnumber>.pdf; an
+# upload cut off before its Content-Length (a cancelled send) stores nothing and gets no answer.
 # Runs in the foreground until SIGTERM/SIGINT and logs one line per request to stderr.
 import base64
 import binascii
@@ -95,7 +95,7 @@ class Handler(BaseHTTPRequestHandler):
     def rest(self, result=None, code=None, message=None):
         error = None if code is None else {"Code": code, "Message": message}
         body = json.dumps({"Error": error, "Result": result}).encode("utf-8")
-        self.answer(200, "application/json; charset=utf-8", body)
+        self.answer(401 if code == 433 else 200, "application/json; charset=utf-8", body)
         self.note("error %d %s" % (code, message) if code is not None else "ok %s" % result)
 
     def soap_fault(self, text):

@@ -33,7 +33,8 @@ namespace PrintFaxProcessor.Tests
         {
             TestInstall install = installWithHandler(true);
 
-            Program.Main(new[] { install.WritePostScript("Handed on") });
+            // Ghostscript's many warnings do not stall the conversion.
+            Program.Main(new[] { install.WritePostScript("Handed on", 5000) });
 
             string recordFile = install.Folder("record/faxto.log");
             Ui.PumpUntil(() => File.Exists(recordFile));

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -83,6 +84,13 @@ namespace PrintFaxProcessor.Tests
             Assert.Equal("Bob Jones", m_Combo.GetContact().Name);
             Assert.Equal(0, m_Combo.GetContactPhoneIdx());
             Assert.True(Ui.Find<SendButton>(m_Form, "m_SendButton").Enabled);
+
+            // A number edited after the pick, while it still matches, is kept when the box is left.
+            m_Box.Text = "555777888";
+            Ui.Find<Button>(m_Form, "m_CancelButton").Focus();
+            Application.DoEvents();
+            Assert.Equal("555777888", m_Combo.GetPhoneNumber());
+            Assert.Null(m_Combo.GetContact());
         }
 
         [Fact]
@@ -105,6 +113,49 @@ namespace PrintFaxProcessor.Tests
             Assert.Equal(4, items.Count);
             Assert.Equal(new[] { true, true, false, false }, items.Select(i => i.GetHistory()));
             Assert.Contains(items.Take(2), i => i.GetContact() == null && i.GetPhoneNumber() == "5559990000");
+        }
+
+        /// <summary>
+        /// The dark pixels of each row's first cell: bold digits differ from regular ones.
+        /// </summary>
+        private List<string> drawnRows()
+        {
+            DataGridView grid = Ui.Find<DataGridView>(popUp(), "m_Grid");
+            using (Bitmap bitmap = new Bitmap(grid.Width, grid.Height))
+            {
+                // Unselected, so that both rows are drawn on the same background.
+                grid.ClearSelection();
+                grid.DrawToBitmap(bitmap, new Rectangle(Point.Empty, grid.Size));
+                return grid.Rows.Cast<DataGridViewRow>().Select(row =>
+                {
+                    Rectangle cell = grid.GetCellDisplayRectangle(0, row.Index, false);
+                    return string.Concat(Enumerable.Range(0, cell.Width * cell.Height).Select(i =>
+                        bitmap.GetPixel(cell.X + i % cell.Width, cell.Y + i / cell.Width).GetBrightness() < 0.5f ? '#' : '.'));
+                }).ToList();
+            }
+        }
+
+        [Fact]
+        public void MatchIsBoldOnTheSameDigitsWithOrWithoutTheLeadingOne()
+        {
+            File.WriteAllText(m_Install.Folder("data/contacts.xml"),
+                "<Contacts><item contact_entryid='a' contact_name='Ann Lee'><phones><item number='15557251000' type='5'/></phones></item>" +
+                "<item contact_entryid='b' contact_name='Ann Lee'><phones><item number='5557251000' type='5'/></phones></item></Contacts>");
+            m_Install.Context.SetLastNumber("18885123999");
+            m_Install.Context.SetLastNumber("8885123999");
+            m_Combo.RefreshList();
+
+            // Recent numbers, matched on the last digit of the area code.
+            m_Box.Text = "851";
+            List<string> rows = drawnRows();
+            Assert.Equal(2, rows.Count);
+            Assert.Equal(rows[0], rows[1]);
+
+            // Contacts, matched on the last digit of the exchange.
+            m_Box.Text = "510";
+            rows = drawnRows();
+            Assert.Equal(2, rows.Count);
+            Assert.Equal(rows[0], rows[1]);
         }
 
         [Fact]

@@ -15,11 +15,14 @@ namespace PrintFaxProcessor.Tests
         private readonly string m_Received;
         private readonly StandIn m_Service;
 
+        // Markup characters in the password must reach the service as they are, also in SOAP.
+        private const string cPassword = "s&cret<1>";
+
         public SendWindowTests()
         {
             m_Received = m_Install.Folder("received");
-            m_Service = new StandIn("faxservice.py", port => port + " demo secret demo@example.com 5551230000 \"" + m_Received + "\"");
-            m_Install.SetMachineValues(null, "ApiUrl", "http://127.0.0.1:" + m_Service.Port + "/", "User", "demo", "Password", "secret");
+            m_Service = new StandIn("faxservice.py", port => port + " demo " + cPassword + " demo@example.com 5551230000 \"" + m_Received + "\"");
+            m_Install.SetMachineValues(null, "ApiUrl", "http://127.0.0.1:" + m_Service.Port + "/", "User", "demo", "Password", cPassword);
         }
 
         public void Dispose()
@@ -92,7 +95,7 @@ namespace PrintFaxProcessor.Tests
             Assert.Throws<ServerAuthError>(() => client.GetProfile("demo", "wrong"));
 
             m_Install.SetMachineValues(null, "ApiUrl", "http://127.0.0.1:" + m_Service.Port + "/v9/");
-            ServerApiError error = Assert.Throws<ServerApiError>(() => client.GetProfile("demo", "secret"));
+            ServerApiError error = Assert.Throws<ServerApiError>(() => client.GetProfile("demo", cPassword));
             Assert.Equal("unknown action /v9/myProfile?fax=1", error.Message);
         }
 

@@ -74,12 +74,14 @@ namespace PrintFaxProcessor.Tests
         }
 
         /// <summary>
-        /// A one-page PostScript file, as the fax printer driver prints it.
+        /// A one-page PostScript file, as the fax printer driver prints it, that has Ghostscript
+        /// write the given number of warning lines to its error stream.
         /// </summary>
-        public string WritePostScript(string text = "Test fax page")
+        public string WritePostScript(string text = "Test fax page", int warnings = 0)
         {
             string fileName = Path.Combine(Root, "page.ps");
-            File.WriteAllText(fileName, "%!PS\n/Helvetica findfont 24 scalefont setfont\n72 700 moveto (" + text + ") show\nshowpage\n");
+            File.WriteAllText(fileName, "%!PS\n" + warnings + " { (%stderr) (w) file (warning: a driver line\\n) writestring } repeat\n" +
+                "/Helvetica findfont 24 scalefont setfont\n72 700 moveto (" + text + ") show\nshowpage\n");
             return fileName;
         }
 
