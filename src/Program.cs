@@ -33,7 +33,7 @@ namespace PrintFaxProcessor
             Application.SetCompatibleTextRenderingDefault(false);
 
             context.CheckContactsProvider();
-            new SendSaxService(context).Send(args[0]);
+            new SendFaxService(context).Send(args[0]);
         }
 
         /// <summary>

@@ -108,7 +108,7 @@ namespace PrintFaxProcessor
 
                 if (!m_CancelRequested)
                 {
-                    string pdfFileName = new SendSaxService(m_Context).PreparePdfFaxData(m_InputFile, "fax");
+                    string pdfFileName = new SendFaxService(m_Context).PreparePdfFaxData(m_InputFile, "fax");
                     dataFileName = m_Context.CreateTempFileName("txt");
                     FaxUtils.EncodeDataFile(pdfFileName, dataFileName);
                     sent = !m_CancelRequested && m_FaxApiClient.SendFax(number, dataFileName);

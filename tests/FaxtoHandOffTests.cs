@@ -49,7 +49,7 @@ namespace PrintFaxProcessor.Tests
         {
             TestInstall install = installWithHandler(false);
 
-            new SendSaxService(install.Context).Send(install.WritePostScript());
+            new SendFaxService(install.Context).Send(install.WritePostScript());
 
             Thread.Sleep(500);
             Assert.False(Directory.Exists(install.Folder("record")));

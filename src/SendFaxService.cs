@@ -13,12 +13,12 @@ namespace PrintFaxProcessor
     /// Service for pdf drivers in Windows OS which to send a fax document for an external fax service,
     /// e.g: Teleconsole.
     /// </summary>
-    public class SendSaxService
+    public class SendFaxService
     {
         private readonly AppContext m_Context;
-        private readonly ILog m_Logger = LogManager.GetLogger(typeof(SendSaxService));
+        private readonly ILog m_Logger = LogManager.GetLogger(typeof(SendFaxService));
 
-        public SendSaxService(AppContext context)
+        public SendFaxService(AppContext context)
         {
             m_Context = context;
         }
