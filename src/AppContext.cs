@@ -392,9 +392,9 @@ namespace PrintFaxProcessor
         /// </summary>
         private void setLastNumbers(List<String> list)
         {
-            int readCount = Math.Min(cMaxStoredNumbers, list.Count);
+            int writeCount = Math.Min(cMaxStoredNumbers, list.Count);
             int i;
-            for (i = 0; i < readCount; i++)
+            for (i = 0; i < writeCount; i++)
             {
                 writeCommonValue("LastCNumber" + i, list[i]);
             }

@@ -213,9 +213,9 @@ namespace PrintFaxProcessor
                 drawString(grp, font, ref bounds, text.Substring(0, patternIdx));
             }
 
-            using (Font font2 = new Font(font, FontStyle.Bold))
+            using (Font boldFont = new Font(font, FontStyle.Bold))
             {
-                drawString(grp, font2, ref bounds, text.Substring(patternIdx, patternLen));
+                drawString(grp, boldFont, ref bounds, text.Substring(patternIdx, patternLen));
             }
 
             drawString(grp, font, ref bounds, text.Substring(patternIdx + patternLen));

@@ -146,13 +146,13 @@ namespace PrintFaxProcessor
 
                     request.ContentLength = requestContentLength;
 
-                    using (var outputqStream = request.GetRequestStream())
+                    using (var outputStream = request.GetRequestStream())
                     {
-                        outputqStream.Write(preAmbleBytes, 0, preAmbleBytes.Length);
+                        outputStream.Write(preAmbleBytes, 0, preAmbleBytes.Length);
                         bytesSent += preAmbleBytes.Length;
 
-                        long totalSize = 0;
-                        reportProgress(totalSize, inputDataFileLength);
+                        long fileBytesSent = 0;
+                        reportProgress(fileBytesSent, inputDataFileLength);
                         byte[] buffer = new byte[4096];
                         // On cancel the loop stops early and the tail is skipped, so fewer bytes
                         // than ContentLength are written and the request does not complete as
@@ -164,21 +164,21 @@ namespace PrintFaxProcessor
                             {
                                 break;
                             }
-                            outputqStream.Write(buffer, 0, readBytes);
+                            outputStream.Write(buffer, 0, readBytes);
 
                             bytesSent += readBytes;
-                            totalSize += readBytes;
-                            reportProgress(totalSize, inputDataFileLength);
+                            fileBytesSent += readBytes;
+                            reportProgress(fileBytesSent, inputDataFileLength);
                         }
                         m_Logger.Info($"{bytesSent} sent");
                         if (!m_Cancelled)
                         {
                             preAmbleBytes = Encoding.UTF8.GetBytes("\"}");
-                            outputqStream.Write(preAmbleBytes, 0, preAmbleBytes.Length);
+                            outputStream.Write(preAmbleBytes, 0, preAmbleBytes.Length);
                             bytesSent += preAmbleBytes.Length;
                             m_Logger.Info($"{bytesSent} sent");
                         }
-                        outputqStream.Flush();
+                        outputStream.Flush();
                         m_Logger.Info("Done");
                     }
                 }

@@ -164,7 +164,7 @@ namespace PrintFaxProcessor
                 }
                 catch (Exception ex)
                 {
-                    m_Logger.Error("Sendf fax failed", ex);
+                    m_Logger.Error("Send fax failed", ex);
                     throw;
                 }
             });
@@ -186,7 +186,7 @@ namespace PrintFaxProcessor
         private XmlDocument getResponseXml(HttpWebRequest request)
         {
             // Holds the raw body so that an XML parse error can log what the server actually sent.
-            String faultstring = null;
+            String responseText = null;
             try
             {
                 using (HttpWebResponse response = getResponse(request))
@@ -194,11 +194,11 @@ namespace PrintFaxProcessor
                     XmlDocument responseXml = new XmlDocument();
                     using (StreamReader receiveStream = new StreamReader(response.GetResponseStream()))
                     {
-                        faultstring = receiveStream.ReadToEnd();
-                        responseXml.Load(new StringReader(faultstring));
+                        responseText = receiveStream.ReadToEnd();
+                        responseXml.Load(new StringReader(responseText));
                     }
 
-                    m_Logger.Info("Server answer [" + faultstring + "]");
+                    m_Logger.Info("Server answer [" + responseText + "]");
                     return responseXml;
                 }
             }
@@ -209,7 +209,7 @@ namespace PrintFaxProcessor
             }
             catch (XmlException ex)
             {
-                m_Logger.Error("Xml error: [" + faultstring + "]", ex);
+                m_Logger.Error("Xml error: [" + responseText + "]", ex);
                 throw new InternalServerError("Invalid Server XML answer");
             }
             catch (Exception ex)

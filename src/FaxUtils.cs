@@ -13,7 +13,7 @@ namespace PrintFaxProcessor
         /// </summary>
         public static void EncodeDataFile(string inputFileName, string outputFileName)
         {
-            using (var outputqStream = new System.IO.FileStream(outputFileName,
+            using (var outputStream = new System.IO.FileStream(outputFileName,
                         System.IO.FileMode.CreateNew, System.IO.FileAccess.Write))
             {
                 using (var inputDataFile = new System.IO.FileStream(inputFileName,
@@ -22,7 +22,7 @@ namespace PrintFaxProcessor
 
                     // Disposing the CryptoStream flushes the final block with its padding; it must
                     // close before the output file is, so it is nested innermost.
-                    using (var base64Stream = new CryptoStream(outputqStream, new ToBase64Transform(), CryptoStreamMode.Write))
+                    using (var base64Stream = new CryptoStream(outputStream, new ToBase64Transform(), CryptoStreamMode.Write))
                     {
                         byte[] buffer = new byte[4096];
                         while (true)

@@ -155,13 +155,13 @@ namespace PrintFaxProcessor
                     Contact contact = m_Contacts.Find(c => { return c.Id == entryId; });
                     if (contact != null)
                     {
-                        Contact.Phone m_Phone = new Contact.Phone();
-                        m_Phone.Number = phone; 
-                        m_Phone.Type = type;
+                        Contact.Phone newPhone = new Contact.Phone();
+                        newPhone.Number = phone;
+                        newPhone.Type = type;
 
                         // Changes only the list in memory; nothing is saved here, and a contact
                         // whose Phones is null throws, which is logged and swallowed.
-                        contact.Phones.Add(m_Phone);
+                        contact.Phones.Add(newPhone);
                     }
                 }
             }

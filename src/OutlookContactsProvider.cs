@@ -381,7 +381,7 @@ namespace PrintFaxProcessor
 						var intContact = outlookContacts.Find((c) => c.Name.Trim().ToLower() == extContact.Name.Trim().ToLower());
 						if (intContact == null)
 						{
-							//сreate new contact
+							//create new contact
 							outlookContacts.Add(importContact(extContact));
 							importedContactsCount++;
 							updated = true;

@@ -27,12 +27,12 @@ namespace PrintFaxProcessor
                     zip.Save(errorReportFile);
                 }
 
-                ILog l = LogManager.GetLogger(typeof(ReportUtils));
+                ILog logger = LogManager.GetLogger(typeof(ReportUtils));
 
-                l.Info("Server : " + context.GetReportSmtpServer() + ":" + context.GetReportSmtpPort());
+                logger.Info("Server : " + context.GetReportSmtpServer() + ":" + context.GetReportSmtpPort());
                 // The password is masked so the log itself can be attached to later reports.
-                l.Info("Account: [" + context.GetReportSmtpUser() + "] / [***]");
-                l.Info("From/To: " + context.GetReportSmtpFrom() + " " + context.GetReportSmtpTo());
+                logger.Info("Account: [" + context.GetReportSmtpUser() + "] / [***]");
+                logger.Info("From/To: " + context.GetReportSmtpFrom() + " " + context.GetReportSmtpTo());
 
 
                 using (SmtpClient smtp = new SmtpClient(context.GetReportSmtpServer(), context.GetReportSmtpPort()))

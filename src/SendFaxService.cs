@@ -37,20 +37,20 @@ namespace PrintFaxProcessor
                 RegistryKey classesKey = Registry.ClassesRoot;
                 // Stays false if the registry lookup throws, so any failure there falls back to
                 // the in-app form.
-                bool hasTP = false;
+                bool hasTeleconsole = false;
                 try
                 {
-                    hasTP = classesKey.GetSubKeyNames().Any(e => e.Equals("Teleconsole.faxto", StringComparison.OrdinalIgnoreCase));
-                    m_Logger.Info("Found Teleconsole key " + hasTP);
+                    hasTeleconsole = classesKey.GetSubKeyNames().Any(e => e.Equals("Teleconsole.faxto", StringComparison.OrdinalIgnoreCase));
+                    m_Logger.Info("Found Teleconsole key " + hasTeleconsole);
 
-                    if (hasTP)
+                    if (hasTeleconsole)
                     {
                         var handlerKey = classesKey.OpenSubKey("Teleconsole.faxto\\shell\\open\\command");
                         if (handlerKey != null)
                         {
                             m_Logger.Info("Found Teleconsole open subkey");
                             string execCmd = (string)handlerKey.GetValue("");
-                            //cut hanler program path
+                            //cut handler program path
                             if (execCmd != null)
                             {
                                 // The default command value usually quotes the program path
@@ -68,9 +68,9 @@ namespace PrintFaxProcessor
                                 }
                             }
 
-                            //check the hanler program path
-                            hasTP = execCmd != null ? File.Exists(execCmd) : false;
-                            m_Logger.Info($"path '{execCmd}' exists {hasTP}");
+                            //check the handler program path
+                            hasTeleconsole = execCmd != null ? File.Exists(execCmd) : false;
+                            m_Logger.Info($"path '{execCmd}' exists {hasTeleconsole}");
                         }
                     }
                 }
@@ -79,7 +79,7 @@ namespace PrintFaxProcessor
                     m_Logger.Error("Search Teleconsole failed.", ex);
                 }
 
-                if (hasTP)
+                if (hasTeleconsole)
                 {
                     sendToTeleconsole(inputFile);
                 }
