@@ -205,7 +205,7 @@ namespace PrintFaxProcessor
           // The type is stored as the enum's integer, so the numeric values in PhoneType must
           // never be renumbered. A non-numeric value makes int.Parse throw; an out-of-range number
           // is kept as an undefined PhoneType and TypeName then returns "".
-          Type  = ((PhoneType)int.Parse(elem.GetAttribute("type")));
+          Type = (PhoneType)int.Parse(elem.GetAttribute("type"));
         }
       }
     }

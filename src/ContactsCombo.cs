@@ -340,7 +340,7 @@ namespace PrintFaxProcessor
                 {
                     // Masks off modifier bits so Shift or Ctrl combinations still map to the bare
                     // key.
-                    Keys keyCode = (Keys)(int)(m.WParam.ToInt32() & (int)Keys.KeyCode);
+                    Keys keyCode = (Keys)(m.WParam.ToInt32() & (int)Keys.KeyCode);
 
                     // While a popup is open, navigation keys drive it and are consumed so the text
                     // box never sees them. All other keys still reach the text box.

@@ -187,7 +187,7 @@ namespace PrintFaxProcessor
                 float emSize = font.SizeInPoints / font.FontFamily.GetEmHeight(font.Style) * font.FontFamily.GetCellAscent(font.Style);
                 // Points to pixels at 72 points per inch. This lines up the baselines of pieces
                 // drawn in different font sizes.
-                float pixSize = (float)grp.DpiY / 72f * emSize;
+                float pixSize = grp.DpiY / 72f * emSize;
                 grp.DrawString(text, font, Brushes.Black, new Point(bounds.Left, bounds.Bottom - (int)(pixSize + 0.5f)), m_StringFormat);
                 if (measure)
                 {

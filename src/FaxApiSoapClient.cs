@@ -231,7 +231,7 @@ namespace PrintFaxProcessor
                     "checkSoapResponse() failed. Invalid response xml. Can't find SOAP-ENV:Body.");
             }
 
-            XmlElement faultNode = (XmlElement)XmlUtils.GetFirstElement(soapBodyNode, "SOAP-ENV:Fault");
+            XmlElement faultNode = XmlUtils.GetFirstElement(soapBodyNode, "SOAP-ENV:Fault");
             if (faultNode != null)
             {
                 // Lowercased so the credential markers match regardless of case.

@@ -187,10 +187,10 @@ namespace PrintFaxProcessor
 				string cmd = "--create-contact-with-type " + phone.TrimPhone();
 				if (!string.IsNullOrWhiteSpace(name))
 					cmd += " \"" + escapeArgument(name) + "\"";
-				// Arguments go in this order: trimmed phone, an optional quoted name, the type
-				// value 5, then the output file. The helper reads them by position, so the order
+				// Arguments go in this order: trimmed phone, an optional quoted name, the Fax
+				// type's value, then the output file. The helper reads them by position, so the order
 				// matters.
-				cmd += " " + 5;
+				cmd += " " + (int)Contact.Phone.PhoneType.Fax;
 				cmd += " \"" + fileName + "\"";
 				using (Process proc = createProcess(cmd))
 				{
@@ -495,7 +495,7 @@ namespace PrintFaxProcessor
 				// Rename only when another phone on the contact already holds this type. The
 				// reference check skips the phone itself, since importContact passes phones that
 				// are already in the list.
-				if (contact.Phones.Exists((p) => (!(p == phone) && phone.Type == p.Type)))
+				if (contact.Phones.Exists((p) => (p != phone && phone.Type == p.Type)))
 				{
 					// Free slots are tried in a fixed order. Business goes to Business2, then
 					// Primary, then CompanyMain. Home goes to Home2, then Primary. Fax goes to
