@@ -110,8 +110,8 @@ namespace PrintFaxProcessor
             try
             {
                 Contact contact = new Contact();
-                // EntryId is given a new value, yet lookups here compare Id; matching depends on
-                // how Contact relates the two.
+                // A new EntryId, which Contact.Id returns, so the lookups here find the contact
+                // by it.
                 contact.EntryId = Guid.NewGuid().ToString();
                 contact.Name = name == null ? "New contact" : name;
                 // The given number is always stored as a Fax phone, even when it is null.
